@@ -95,7 +95,7 @@ namespace AlroTec.Patches
             // RewardDepth is raised before Begin and lowered in finally after End, so the sale's
             // removal is tracked as a sale even if End throws.
             InventoryTracking.RewardDepth++;
-            InventoryTracking.Begin(Player.m_localPlayer == null ? null : Player.m_localPlayer.GetInventory());
+            InventoryTracking.Begin(Player.m_localPlayer == null ? null : Player.m_localPlayer.GetInventory(), System.Array.Empty<object>());
         }
 
         internal static Exception Finalizer(Exception __exception)
