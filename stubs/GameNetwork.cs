@@ -176,7 +176,7 @@ public class ZNetScene
 {
     public static ZNetScene instance;
     private readonly Dictionary<int, GameObject> _prefabs = new();
-    private readonly Dictionary<ZDO, ZNetView> _instances = new();
+    public readonly Dictionary<ZDO, ZNetView> m_instances = new();
     // Prefabs sit under an inactive root, so they never wake; their clones do.
     private readonly GameObject _prefabRoot = new("_Prefabs");
     public ZNetScene() { _prefabRoot.SetActive(false); }
@@ -190,8 +190,7 @@ public class ZNetScene
     }
     public GameObject GetPrefab(int hash) => _prefabs.TryGetValue(hash, out var prefab) ? prefab : null;
     public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
-    public ZNetView FindInstance(ZDO zdo) => _instances.TryGetValue(zdo, out var view) ? view : null;
-    internal void Register(ZDO zdo, ZNetView view) => _instances[zdo] = view;
+    internal void Register(ZDO zdo, ZNetView view) => m_instances[zdo] = view;
 
     // A new object, whose view makes its ZDO.
     public GameObject Spawn(string prefab, Vector3 position) => UnityEngine.Object.Instantiate(GetPrefab(prefab), null, position);
@@ -209,7 +208,7 @@ public class ZNetScene
         var view = go.GetComponent<ZNetView>();
         if (view != null && view.IsValid())
         {
-            _instances.Remove(view.GetZDO());
+            m_instances.Remove(view.GetZDO());
             ZDOMan.instance.DestroyZDO(view.GetZDO());
             view.ResetZDO();
         }

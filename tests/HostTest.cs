@@ -1,7 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using AlroTec;
+using AlroTec.Networking;
+using AlroTec.Persistence;
+using ExpandWorld.Prefab;
+using UnityEngine;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -32,6 +37,33 @@ public abstract class HostTest : IDisposable
         Plugin plugin = Host.Load<Plugin>();
         Host.Frames(0.5f);
         return plugin;
+    }
+
+    protected static ZDO SpawnZdo(string prefab, float x = 0f) => ZNetScene.instance.Spawn(prefab, new Vector3(x, 0f, 0f)).GetComponent<ZNetView>().GetZDO();
+    protected static IEnumerable<Character> Creatures() => ZNetScene.instance.m_instances.Values.Select(v => v.GetComponent<Character>()).Where(c => c != null).ToList();
+    protected static ZDO Zdo(Character creature) => creature.GetComponent<ZNetView>().GetZDO();
+    protected static void Hit(Character creature, float damage = 50f) => creature.Damage(new HitData { m_damage = damage, m_attacker = Player.m_localPlayer });
+
+    // A meadows start button poked under a rule that spawns the prefab: the creature it spawned.
+    protected Character WaveCreature(string prefab = "Boar", int stage = 2)
+    {
+        Manager.Rules.Clear();
+        Manager.Rules.Add(new Rule { Prefab = "itemstandh", Type = "Poke", Args = ["ButtonHook"], Keys = ["meadowstage " + stage], Spawns = [prefab] });
+        ZDO button = SpawnZdo("itemstandh");
+        button.Set("Piece.m_name", "StartButtonMeadows");
+        var before = Creatures();
+        Manager.Poke(button);
+        Host.Frames(0.3f);
+        return Creatures().Except(before).Single();
+    }
+
+    // A report as a peer's client sends it over RPC.
+    protected static void Deliver(long peer, Report report)
+    {
+        report.Id = report.Id.Length == 0 ? Guid.NewGuid().ToString("N") : report.Id;
+        report.World = StatsRuntime.Instance.WorldId;
+        report.Run = report.Run.Length == 0 ? StatsRuntime.Instance.RunId : report.Run;
+        ZRoutedRpc.instance.Deliver(peer, "MelvotraHUD.Report.v1", Json.Write(report));
     }
 
     protected static string Row(string label) => GameHost.PanelRows().FirstOrDefault(r => r.StartsWith(label + ":")) ?? "";
