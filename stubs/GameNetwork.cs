@@ -183,8 +183,9 @@ public class ZNetScene
 
     public GameObject AddPrefab(string name, params Type[] components)
     {
-        var prefab = new GameObject(name, components);
+        var prefab = new GameObject(name);
         prefab.transform.SetParent(_prefabRoot.transform, false);
+        foreach (Type type in components) prefab.AddComponent(type);
         _prefabs[name.GetStableHashCode()] = prefab;
         return prefab;
     }
