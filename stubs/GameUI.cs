@@ -162,7 +162,7 @@ public class Localization
 {
     public static Localization instance { get; } = new();
     public static event Action OnLanguageChange;
-    private static readonly Dictionary<string, Dictionary<string, string>> s_words = new();
+    internal static readonly Dictionary<string, Dictionary<string, string>> s_words = new();
     private string m_language = "English";
 
     internal static void AddWords(string language, Dictionary<string, string> words)
