@@ -30,6 +30,7 @@ public sealed class GameHost : IDisposable
         RandEventSystem.instance = null; TextViewer.instance = null;
         Menu.m_visible = Console.m_visible = Minimap.m_open = Application.isBatchMode = false;
         Application.isFocused = true;
+        Screen.width = 1920; Screen.height = 1080;
         Localization.s_words.Clear();
         Localization.instance.SetLanguage("English");
         ZInput.SetMouseButton(false);
