@@ -23,8 +23,7 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
-        public string DependencyGUID { get; }
-        public BepInDependency(string guid, string minimumVersion) { DependencyGUID = guid; }
+        public BepInDependency(string guid, string minimumVersion) { }
     }
 
     public class PluginInfo
@@ -46,7 +45,7 @@ namespace BepInEx
         {
             BepInPlugin metadata = GetType().GetCustomAttribute<BepInPlugin>();
             Logger = new ManualLogSource(metadata.Name);
-            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"));
+            Config = new ConfigFile();
         }
     }
 }
@@ -124,12 +123,11 @@ namespace BepInEx.Configuration
         }
     }
 
-    // Binding the same section and key again returns the entry that was bound first.
+    // Binding the same section and key again returns the entry that was bound first; nothing is
+    // written to disk.
     public class ConfigFile
     {
         private readonly Dictionary<(string, string), ConfigEntryBase> _entries = new();
-        public string ConfigFilePath { get; }
-        public ConfigFile(string path) { ConfigFilePath = path; }
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) => Bind(section, key, defaultValue, new ConfigDescription(description));
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription description)
         {
@@ -147,7 +145,6 @@ namespace BepInEx.Logging
     {
         public string SourceName { get; }
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
-        public void LogInfo(object data) => Log("Info", data);
         public void LogWarning(object data) => Log("Warning", data);
         public void LogError(object data) => Log("Error", data);
         private void Log(string level, object data) => System.Console.Out.WriteLine($"[{level,-7}:{SourceName}] {data}");

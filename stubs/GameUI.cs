@@ -171,7 +171,6 @@ public class Localization
         foreach (var pair in words) table[pair.Key] = pair.Value;
     }
 
-    public string GetSelectedLanguage() => m_language;
     public void SetLanguage(string language)
     {
         m_language = language;

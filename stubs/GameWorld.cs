@@ -46,7 +46,7 @@ public class Humanoid : Character
 
     // The drop's item goes into the inventory and the drop is destroyed.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool Pickup(GameObject go, bool autoequip = true, bool autoPickupDelay = true)
+    public bool Pickup(GameObject go)
     {
         var drop = go.GetComponent<ItemDrop>();
         if (drop == null) return false;

@@ -107,6 +107,8 @@ namespace Data
     {
         public int Prefab;
         public Vector3 Position;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public ZdoEntry(int prefab, Vector3 position) { Prefab = prefab; Position = position; }
     }
 }
@@ -128,6 +130,8 @@ namespace ServerDevcommands
         private readonly Queue<string> _commands;
         private readonly Vector3 _position;
         private readonly int _frame = Time.frameCount;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public MultiCommands(string[] commands, Vector3 position) { _commands = new Queue<string>(commands); _position = position; }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

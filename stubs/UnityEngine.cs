@@ -205,7 +205,7 @@ namespace UnityEngine
         internal IEnumerable<Transform> Children => _children.ToArray();
         public int childCount => _children.Count;
         public Transform GetChild(int index) => _children[index];
-        public Transform parent { get => _parent; set => SetParent(value, true); }
+        public Transform parent => _parent;
 
         public void SetParent(Transform parent, bool worldPositionStays)
         {
@@ -316,7 +316,6 @@ namespace UnityEngine
         public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
         public override bool Equals(object obj) => obj is Vector2 other && this == other;
         public override int GetHashCode() => HashCode.Combine(x, y);
-        public override string ToString() => $"({x:0.00}, {y:0.00})";
     }
 
     public struct Vector3
@@ -333,7 +332,6 @@ namespace UnityEngine
         public float x, y, width, height;
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
         public float xMin => x;
-        public float yMin => y;
         public float yMax => y + height;
         public bool Contains(Vector2 point) => point.x >= x && point.x <= x + width && point.y >= y && point.y <= y + height;
     }

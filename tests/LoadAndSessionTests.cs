@@ -19,10 +19,13 @@ public class LoadAndSessionTests : HostTest
         Assert.Equal(0.65f, plugin.Config.Bind("HUD", "Scale", 0f, "").Value);
         Assert.Contains("Expand World Prefabs absent", Log.ToString());
         Assert.Equal("Kills: 0", Row("Kills"));
+        UnityEngine.Transform settingsList = Settings.Open().transform.Find("Graphics/List");
+        Assert.NotNull(settingsList.Find("MelvotraHudScale"));
 
         Host.Unload(plugin);
         Assert.Empty(Harmony.GetPatchInfo(applyDamage)?.Owners ?? []);
         Assert.Empty(GameHost.PanelRows());
+        Assert.Null(settingsList.Find("MelvotraHudScale"));
     }
 
     [Fact]
