@@ -131,8 +131,7 @@ namespace UnityEngine
 
         private static void Wake(MonoBehaviour behaviour)
         {
-            FrameLoop.Behaviours.Add(behaviour);
-            if (!behaviour.m_awoken) { behaviour.m_awoken = true; behaviour.Send("Awake"); }
+            if (!behaviour.m_awoken) { behaviour.m_awoken = true; FrameLoop.Behaviours.Add(behaviour); behaviour.Send("Awake"); }
             if (!behaviour.m_destroyed && behaviour.enabled) behaviour.Send("OnEnable");
         }
 
