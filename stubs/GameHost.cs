@@ -26,8 +26,8 @@ public sealed class GameHost : IDisposable
     {
         foreach (PluginInfo info in Chainloader.PluginInfos.Values.Reverse().ToArray()) Chainloader.Unload(info.Instance);
         FrameLoop.Reset();
-        ZNet.instance = null; ZRoutedRpc.instance = null; ZDOMan.instance = null; ZNetScene.instance = null;
-        RandEventSystem.instance = null; TextViewer.instance = null;
+        ClearWorld();
+        TextViewer.instance = null;
         Menu.m_visible = Console.m_visible = Minimap.m_open = Application.isBatchMode = false;
         Application.isFocused = true;
         Screen.width = 1920; Screen.height = 1080;
@@ -59,7 +59,7 @@ public sealed class GameHost : IDisposable
         if (headless) return;
         SpawnPlayer(LocalPlayerID, "Ragnar", true);
         new GameObject("InventoryGui", typeof(InventoryGui));
-        new GameObject("Hud", typeof(Hud));
+        RebuildHud();
     }
 
     public ZNetPeer AddPeer(long uid, long playerID, string name, ISocket socket)
@@ -78,7 +78,7 @@ public sealed class GameHost : IDisposable
         return player;
     }
 
-    // The game rebuilds its HUD: a new Hud with a new root.
+    // The game (re)builds its HUD: a new Hud with a new root.
     public Hud RebuildHud()
     {
         if (Hud.instance != null) UnityEngine.Object.Destroy(Hud.instance.gameObject);
@@ -99,8 +99,13 @@ public sealed class GameHost : IDisposable
     public void LeaveWorld()
     {
         foreach (var behaviour in new MonoBehaviour[] { Player.m_localPlayer, Hud.instance, InventoryGui.instance }) if (behaviour != null) UnityEngine.Object.Destroy(behaviour.gameObject);
-        ZNet.instance = null; ZRoutedRpc.instance = null; ZDOMan.instance = null; ZNetScene.instance = null; RandEventSystem.instance = null;
+        ClearWorld();
         FrameLoop.Step(0.1f);
+    }
+
+    private static void ClearWorld()
+    {
+        ZNet.instance = null; ZRoutedRpc.instance = null; ZDOMan.instance = null; ZNetScene.instance = null; RandEventSystem.instance = null;
     }
 
     // The texts of the panel's shown rows, top to bottom.

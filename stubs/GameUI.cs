@@ -43,7 +43,6 @@ public class InventoryGui : MonoBehaviour
     private void OnDestroy() { if (instance == this) instance = null; }
     public static bool IsVisible() => instance != null && instance.m_visible;
     public void Show() => m_visible = true;
-    public void Hide() => m_visible = false;
     public void SetupDragItem(ItemDrop.ItemData item) => m_dragItem = item;
 }
 

@@ -15,8 +15,7 @@ public class ArenaTests : HostTest
     {
         StartServer();
         Manager.Rules.Add(new Rule { Prefab = "itemstandh", Type = "Poke", Args = ["ButtonHook"], Keys = ["meadowstage 2"], Spawns = ["Boar", "Spawner_Boar"], Commands = ["spawn Boar", "event army"] });
-        ZDO button = SpawnZdo("itemstandh", 100f);
-        button.Set("Piece.m_name", "StartButtonMeadows");
+        ZDO button = StartButton(100f);
         Manager.Poke(button);
         Host.Frames(1f);
         SpawnSystem.Spawn(ZNetScene.instance.GetPrefab("Boar"), new Vector3(100.5f, 0f, 0f), true);

@@ -14,13 +14,6 @@ public class GoldTests : HostTest
     private const string Lots = "com.syrizo.bizarehud.lots.v1";
     private static Inventory Bag => Player.m_localPlayer.GetInventory();
     private static ItemDrop.ItemData CoinStack => Bag.GetAllItems().Single(i => i.m_dropPrefab.name == "Coins");
-    private static ItemDrop.ItemData Coins(int stack)
-    {
-        ItemDrop.ItemData coins = ZNetScene.instance.GetPrefab("Coins").GetComponent<ItemDrop>().m_itemData.Clone();
-        coins.m_stack = stack;
-        return coins;
-    }
-    private static ItemDrop Drop(ItemDrop.ItemData item, float x) => ItemDrop.DropItem(item, item.m_stack, new Vector3(x, 0f, 0f));
     private static List<LotRange> Ranges(ItemDrop.ItemData item) => Json.Read<List<LotRange>>(item.m_customData[Lots]);
 
     [Fact]
@@ -29,7 +22,7 @@ public class GoldTests : HostTest
         StartServer();
         var pelts = new ItemDrop.ItemData { m_dropPrefab = new GameObject("DeerHide"), m_stack = 7, m_value = 5 };
         Bag.AddItem(pelts);
-        var store = new StoreGui { m_coinPrefab = ZNetScene.instance.GetPrefab("Coins").GetComponent<ItemDrop>(), m_sellItem = pelts };
+        var store = new StoreGui { m_coinPrefab = CoinPrefab, m_sellItem = pelts };
         TradersExtended.StorePanel.SellSelectedItem(store, 2);
         store.SellItem();
         Host.Frames(0.3f);

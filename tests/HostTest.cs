@@ -44,13 +44,28 @@ public abstract class HostTest : IDisposable
     protected static ZDO Zdo(Character creature) => creature.GetComponent<ZNetView>().GetZDO();
     protected static void Hit(Character creature, float damage = 50f) => creature.Damage(new HitData { m_damage = damage, m_attacker = Player.m_localPlayer });
 
+    protected static ZDO StartButton(float x = 0f)
+    {
+        ZDO button = SpawnZdo("itemstandh", x);
+        button.Set("Piece.m_name", "StartButtonMeadows");
+        return button;
+    }
+
+    protected static ItemDrop CoinPrefab => ZNetScene.instance.GetPrefab("Coins").GetComponent<ItemDrop>();
+    protected static ItemDrop.ItemData Coins(int stack)
+    {
+        ItemDrop.ItemData coins = CoinPrefab.m_itemData.Clone();
+        coins.m_stack = stack;
+        return coins;
+    }
+    protected static ItemDrop Drop(ItemDrop.ItemData item, float x) => ItemDrop.DropItem(item, item.m_stack, new Vector3(x, 0f, 0f));
+
     // A meadows start button poked under a rule that spawns the prefab: the creature it spawned.
     protected Character WaveCreature(string prefab = "Boar", int stage = 2)
     {
         Manager.Rules.Clear();
         Manager.Rules.Add(new Rule { Prefab = "itemstandh", Type = "Poke", Args = ["ButtonHook"], Keys = ["meadowstage " + stage], Spawns = [prefab] });
-        ZDO button = SpawnZdo("itemstandh");
-        button.Set("Piece.m_name", "StartButtonMeadows");
+        ZDO button = StartButton();
         var before = Creatures();
         Manager.Poke(button);
         Host.Frames(0.3f);

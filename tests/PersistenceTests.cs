@@ -15,7 +15,7 @@ public class PersistenceTests : HostTest
     {
         Plugin plugin = StartServer();
         Hit(WaveCreature());
-        ItemDrop coins = ItemDrop.DropItem(ZNetScene.instance.GetPrefab("Coins").GetComponent<ItemDrop>().m_itemData, 7, new Vector3(50f, 0f, 0f));
+        ItemDrop coins = Drop(Coins(7), 50f);
         Host.Frames(0.2f);
         Player.m_localPlayer.Pickup(coins.gameObject);
         Host.Frames(0.3f);
