@@ -19,6 +19,7 @@ public abstract class HostTest : IDisposable
     protected readonly string Folder = Path.Combine(Path.GetTempPath(), "alrotec-tests", Guid.NewGuid().ToString("N"));
     protected readonly GameHost Host;
     protected readonly StringWriter Log = new();
+    protected const string ReportRpc = "MelvotraHUD.Report.v1", SnapshotRpc = "MelvotraHUD.Snapshot.v1";
     private readonly TextWriter _out = System.Console.Out;
 
     protected HostTest()
@@ -78,7 +79,7 @@ public abstract class HostTest : IDisposable
         report.Id = report.Id.Length == 0 ? Guid.NewGuid().ToString("N") : report.Id;
         report.World = StatsRuntime.Instance.WorldId;
         report.Run = report.Run.Length == 0 ? StatsRuntime.Instance.RunId : report.Run;
-        ZRoutedRpc.instance.Deliver(peer, "MelvotraHUD.Report.v1", Json.Write(report));
+        ZRoutedRpc.instance.Deliver(peer, ReportRpc, Json.Write(report));
     }
 
     protected static string Row(string label) => GameHost.PanelRows().FirstOrDefault(r => r.StartsWith(label + ":")) ?? "";

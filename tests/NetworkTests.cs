@@ -11,7 +11,6 @@ namespace AlroTec.Tests;
 
 public class NetworkTests : HostTest
 {
-    private const string ReportRpc = "MelvotraHUD.Report.v1", SnapshotRpc = "MelvotraHUD.Snapshot.v1";
     private static IEnumerable<(long Target, string Method, object[] Parameters)> Sent(long target, string method) => ZRoutedRpc.instance.m_outbox.Where(m => m.Target == target && m.Method == method);
     private static void FromServer(Snapshot snapshot, long sender = GameHost.ServerUID) => ZRoutedRpc.instance.Deliver(sender, SnapshotRpc, Json.Write(snapshot));
 
