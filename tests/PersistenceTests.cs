@@ -66,6 +66,7 @@ public class PersistenceTests : HostTest
 
         File.WriteAllLines(journal, [lines[0], lines[1].Replace("\\\"value\\\":3", "\\\"value\\\":4")]);
         Assert.Equal("Journal checksum mismatch", Assert.Throws<InvalidDataException>(() => new StateRepository(Folder, "w").Load("w", ArenaDifficulty.Normal)).Message);
+        Assert.Equal("v", new StateRepository(Folder, "v").Load("v", ArenaDifficulty.Normal).World);
         File.WriteAllLines(journal, [lines[0], lines[0]]);
         Assert.Equal("Unordered journal", Assert.Throws<InvalidDataException>(() => new StateRepository(Folder, "w").Load("w", ArenaDifficulty.Normal)).Message);
     }

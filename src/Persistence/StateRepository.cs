@@ -80,7 +80,11 @@ namespace AlroTec.Persistence
         private WorldState Replay(string journal)
         {
             JObject ignored;
-            return Replay(journal, out ignored);
+            // Used only to merge bests from every world, so another world's damaged journal is
+            // skipped rather than stopping this world's load.
+            try { return Replay(journal, out ignored); }
+            catch (JsonException) { return null; }
+            catch (InvalidDataException) { return null; }
         }
 
         private WorldState Replay(string journal, out JObject document)
