@@ -62,6 +62,8 @@ public class HudTests : HostTest
         Host.Frames(0.1f);
         Assert.True(header.activeSelf);
         Assert.Equal("Drag panel to move", header.transform.Find("Label").gameObject.GetComponent<Text>().text);
+        Rect headerRect = header.GetComponent<RectTransform>().rect, labelRect = header.transform.Find("Label").GetComponent<RectTransform>().rect;
+        Assert.Equal((headerRect.width, headerRect.height), (labelRect.width, labelRect.height));
 
         Drag(new Vector2(30f, 870f), new Vector2(5000f, 5000f));
         Assert.Equal(new Vector2(1f, 0f), plugin.Config.Bind("HUD", "Position", Vector2.zero, "").Value);

@@ -227,6 +227,7 @@ public sealed class StatsHud : MonoBehaviour
         label.transform.SetParent(header.transform, false);
         label.layer = 5;
         RectTransform labelRect = label.GetComponent<RectTransform>();
+        labelRect.anchorMin = Vector2.zero;
         labelRect.anchorMax = Vector2.one;
         labelRect.sizeDelta = Vector2.zero;
         Text text = label.GetComponent<Text>();
