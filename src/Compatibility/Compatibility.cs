@@ -112,7 +112,8 @@ namespace AlroTec.Compatibility
             int tier=Array.IndexOf(Buttons,target.GetString("Piece.m_name"))+1;if(tier==0||command!=Hooks[tier-1])return;
             // Exactly one key must start with the stage prefix plus a space; zero or several yield
             // null, and the stage is not classified.
-            var key=(Field(rule,"Keys") as IEnumerable<string>)?.SingleOrDefault(k=>k.StartsWith(ScorePolicy.StageKeys[tier-1]+" ",StringComparison.Ordinal));
+            var keys=(Field(rule,"Keys") as IEnumerable<string>)?.Where(k=>k.StartsWith(ScorePolicy.StageKeys[tier-1]+" ",StringComparison.Ordinal)).Take(2).ToList();
+            var key=keys?.Count==1?keys[0]:null;
             if(key==null||!int.TryParse(key[(key.IndexOf(' ')+1)..],out int stage)){runtime.Warn("Arena stage rule could not be classified");return;}
             _ambient=runtime.AcceptWave(target,tier,stage);
             // Remove then Add replaces any wave already bound to this functions object.

@@ -520,7 +520,11 @@ namespace AlroTec.Networking
             if (_state == null || _failed) return;
             foreach (ZNetPeer peer in _net.GetPeers().Where(p => p.IsReady() && p.m_playerID != 0).ToArray())
             {
-                string id = Bind(peer.m_uid);
+                // A peer without a readable platform account is skipped, so the others are still
+                // published and the tick goes on to checkpoint and flush.
+                string id;
+                try { id = Bind(peer.m_uid); }
+                catch (InvalidOperationException) { continue; }
                 if (id != null) Reply(peer.m_uid, id, "", "");
             }
             if (Player.m_localPlayer != null)

@@ -229,9 +229,10 @@ public static class InventoryTracking
                 }
                 Write(item, ranges);
             }
-            if (Local != null && _inventories.Contains(Local)) Credit(Local);
-            // Saves the changed custom data into each drop's network state.
+            // Saves the changed custom data into each drop's network state, before Credit can
+            // throw for an unacknowledged report.
             foreach (var drop in _loose.Values.Concat(Outputs)) if (drop != null) SaveDrop?.Invoke(drop, null);
+            if (Local != null && _inventories.Contains(Local)) Credit(Local);
         }
     }
 }
