@@ -61,8 +61,9 @@ public class HudTests : HostTest
         InventoryGui.instance.Show();
         Host.Frames(0.1f);
         Assert.True(header.activeSelf);
-        Assert.Equal("Drag panel to move", header.transform.Find("Label").gameObject.GetComponent<Text>().text);
-        Rect headerRect = header.GetComponent<RectTransform>().rect, labelRect = header.transform.Find("Label").GetComponent<RectTransform>().rect;
+        Transform label = header.transform.Find("Label");
+        Assert.Equal("Drag panel to move", label.gameObject.GetComponent<Text>().text);
+        Rect headerRect = header.GetComponent<RectTransform>().rect, labelRect = label.GetComponent<RectTransform>().rect;
         Assert.Equal((headerRect.width, headerRect.height), (labelRect.width, labelRect.height));
 
         Drag(new Vector2(30f, 870f), new Vector2(5000f, 5000f));
