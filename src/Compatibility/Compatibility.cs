@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
-using System.Xml.Serialization;
-using BepInEx;
 using BepInEx.Bootstrap;
 using AlroTec.Domain;
 using AlroTec.Networking;

@@ -1,17 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Xml.Serialization;
 using Newtonsoft.Json;
-using System.Collections.Concurrent;
-using System.Runtime.CompilerServices;
-using BepInEx;
-using BepInEx.Bootstrap;
-using AlroTec.Compatibility;
-using AlroTec.Networking;
 using AlroTec.Persistence;
-using HarmonyLib;
-using UnityEngine;
 
 namespace AlroTec.Domain
 {

@@ -1,5 +1,4 @@
 using HarmonyLib;
-using Jotunn.Managers;
 using UnityEngine;
 using UnityEngine.EventSystems;
 
