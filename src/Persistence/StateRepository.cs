@@ -38,14 +38,7 @@ namespace AlroTec.Persistence
         private static T LoadWithBackup<T>(string path) where T : class
         {
             if (!File.Exists(path) && !File.Exists(path + ".bak")) return null;
-            foreach (
-                string candidate in
-                    new string[]
-                    {
-                        path,
-                        path + ".bak"
-                    }
-            )
+            foreach (string candidate in new[] { path, path + ".bak" })
             {
                 if (!File.Exists(candidate)) continue;
                 try
@@ -79,10 +72,9 @@ namespace AlroTec.Persistence
 
         private WorldState Replay(string journal)
         {
-            JObject ignored;
             // Used only to merge bests from every world, so another world's damaged journal is
             // skipped rather than stopping this world's load.
-            try { return Replay(journal, out ignored); }
+            try { return Replay(journal, out _); }
             catch (JsonException) { return null; }
             catch (InvalidDataException) { return null; }
         }
@@ -181,10 +173,9 @@ namespace AlroTec.Persistence
 
         public WorldState Load(string world, ArenaDifficulty difficulty)
         {
-            JObject replayedDocument;
             // The journal wins over state.json; state.json and its backup are read only when no
             // journal exists or it holds no records.
-            WorldState state = Replay(_journal, out replayedDocument) ?? LoadWithBackup<WorldState>(Path.Combine(_directory, "state.json"));
+            WorldState state = Replay(_journal, out JObject replayedDocument) ?? LoadWithBackup<WorldState>(Path.Combine(_directory, "state.json"));
             _lastPersisted = replayedDocument;
             if (state == null)
             {
@@ -220,13 +211,12 @@ namespace AlroTec.Persistence
             }
             foreach (BestRecord record in bests.Players)
             {
-                BestRecord current;
                 // Shared bests only replace this world's entry when strictly higher in units; ties
                 // keep the world's own record.
-                if (!state.Bests.TryGetValue(record.ParticipantId, out current) || record.ScoreUnits > current.ScoreUnits) state.Bests[record.ParticipantId] = record;
+                if (!state.Bests.TryGetValue(record.ParticipantId, out BestRecord current) || record.ScoreUnits > current.ScoreUnits) state.Bests[record.ParticipantId] = record;
             }
             // Saving here persists any rebuild or merge at once, before play changes anything.
-            AtomicWrite(Path.Combine(_root, "best_scores.json"), Newtonsoft.Json.JsonConvert.SerializeObject(bests, Newtonsoft.Json.Formatting.Indented, Json.Settings));
+            AtomicWrite(Path.Combine(_root, "best_scores.json"), JsonConvert.SerializeObject(bests, Formatting.Indented, Json.Settings));
             return state;
         }
 
@@ -244,8 +234,7 @@ namespace AlroTec.Persistence
                 }
                 else
                 {
-                    Participant participant;
-                    if (state.Participants.TryGetValue(best.ParticipantId, out participant)) existing.Nickname = participant.Nickname;
+                    if (state.Participants.TryGetValue(best.ParticipantId, out Participant participant)) existing.Nickname = participant.Nickname;
                 }
             }
             // The checkpoint notes which revision of each world has been folded in.
@@ -268,8 +257,7 @@ namespace AlroTec.Persistence
                 // participant.
                 foreach (Run run in state.Runs.Values)
                 {
-                    Counters counters;
-                    if (!run.Players.TryGetValue(entry.Key, out counters)) continue;
+                    if (!run.Players.TryGetValue(entry.Key, out Counters counters)) continue;
                     if (run.Players.ContainsKey(id)) throw new InvalidDataException("Conflicting participant counters in saved state");
                     run.Players.Remove(entry.Key);
                     run.Players.Add(id, counters);
@@ -299,11 +287,8 @@ namespace AlroTec.Persistence
                 payload = Json.Write(changes);
             }
             else payload = document.ToString(Formatting.None);
-            byte[] bytes =
-                Encoding.UTF8.GetBytes(Json.Write(new JournalRecord { Revision = state.Revision, Delta = delta, State = payload, Hash = Hash(payload) }) + "\n");
-            using (
-                FileStream stream = new FileStream(_journal, FileMode.Append, FileAccess.Write, FileShare.Read)
-            )
+            byte[] bytes = Encoding.UTF8.GetBytes(Json.Write(new JournalRecord { Revision = state.Revision, Delta = delta, State = payload, Hash = Hash(payload) }) + "\n");
+            using (FileStream stream = new FileStream(_journal, FileMode.Append, FileAccess.Write, FileShare.Read))
             {
                 stream.Write(bytes, 0, bytes.Length);
                 stream.Flush(SyncWrites);
@@ -322,7 +307,7 @@ namespace AlroTec.Persistence
             AtomicWrite(Path.Combine(_directory, "state.json"), Json.Write(state));
             BestFile file = LoadWithBackup<BestFile>(Path.Combine(_root, "best_scores.json")) ?? new BestFile();
             Merge(file, state);
-            AtomicWrite(Path.Combine(_root, "best_scores.json"), Newtonsoft.Json.JsonConvert.SerializeObject(file, Newtonsoft.Json.Formatting.Indented, Json.Settings));
+            AtomicWrite(Path.Combine(_root, "best_scores.json"), JsonConvert.SerializeObject(file, Formatting.Indented, Json.Settings));
         }
 
         /// <summary>
