@@ -1,5 +1,6 @@
 using BepInEx;
 using BepInEx.Configuration;
+using AlroTec.Domain;
 using AlroTec.Networking;
 using AlroTec.UI;
 using HarmonyLib;
@@ -103,7 +104,7 @@ public class Plugin : BaseUnityPlugin
         // BestUnits is stored in millionths, so 2500000 units show as a best score of 2; the
         // integer division drops the remainder.
         _hud.SetValues(snapshot == null ? HudDisplayValues.Empty : new HudDisplayValues(
-            _runtime!.Elapsed, snapshot.Personal.Kills, snapshot.Personal.Gold, snapshot.Personal.Score, snapshot.BestUnits / 1000000,
+            _runtime!.Elapsed, snapshot.Personal.Kills, snapshot.Personal.Gold, snapshot.Personal.Score, snapshot.BestUnits / ScorePolicy.UnitsPerPoint,
             snapshot.ConnectedPlayers >= 2, snapshot.Team.Kills, snapshot.Team.Gold, snapshot.Team.Score));
         // A preview scale, when set, wins over the saved setting until PreviewScale(null) is
         // called.

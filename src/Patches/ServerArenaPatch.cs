@@ -1,3 +1,4 @@
+using System;
 using HarmonyLib;
 using AlroTec.Networking;
 
@@ -17,9 +18,8 @@ namespace AlroTec.Patches
             ZDO zdo = view.GetZDO();
             long id = player.GetPlayerID();
             long now = ZNet.instance.GetTime().Ticks;
-            // Ticks are 100 ns, so 10000000 is one second: repeat hits by the same player within
-            // that time do not rewrite the ZDO.
-            if (zdo.GetLong(ZdoKeys.Attacker) == id && now - zdo.GetLong(ZdoKeys.HitTime) < 10000000) return;
+            // Repeat hits by the same player within one second do not rewrite the ZDO.
+            if (zdo.GetLong(ZdoKeys.Attacker) == id && now - zdo.GetLong(ZdoKeys.HitTime) < TimeSpan.TicksPerSecond) return;
             zdo.Set(ZdoKeys.Attacker, id);
             zdo.Set(ZdoKeys.HitTime, now);
         }
@@ -38,8 +38,7 @@ namespace AlroTec.Patches
             string wave = zdo.GetString(ZdoKeys.Wave);
             long attacker = zdo.GetLong(ZdoKeys.Attacker);
             long hitTime = zdo.GetLong(ZdoKeys.HitTime);
-            // 300000000 ticks is 30 s from the last recorded hit.
-            if (attacker == 0 || ZNet.instance.GetTime().Ticks - hitTime > 300000000) return; // no arena credit after 30 s
+            if (attacker == 0 || ZNet.instance.GetTime().Ticks - hitTime > 30 * TimeSpan.TicksPerSecond) return; // no arena credit after 30 s
             string run = zdo.GetString(ZdoKeys.Run);
             // A kill with an attacker but no wave or run tag is logged rather than credited.
             if (wave.Length == 0 || run.Length == 0) { runtime.Warn("Unresolved arena kill: " + __instance.name); return; }

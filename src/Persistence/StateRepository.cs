@@ -66,7 +66,7 @@ namespace AlroTec.Persistence
                 string identity = (string)record["participantId"];
                 long? units = (long?)record["scoreUnits"];
                 long? score = (long?)record["score"];
-                if (string.IsNullOrEmpty(identity) || !identities.Add(identity) || !units.HasValue || units < 0 || score != (units / 1000000L)) throw new InvalidDataException("Inconsistent best-score record");
+                if (string.IsNullOrEmpty(identity) || !identities.Add(identity) || !units.HasValue || units < 0 || score != (units / ScorePolicy.UnitsPerPoint)) throw new InvalidDataException("Inconsistent best-score record");
             }
         }
 
