@@ -175,7 +175,7 @@ namespace AlroTec.Domain
             }
             // Only the uncovered units become gold; ranges not flagged Fresh are validated but
             // never credited.
-            var player_state=Get(run,player);player_state.Gold=checked(player_state.Gold+fresh);return fresh;
+            var counters=Get(run,player);counters.Gold=checked(counters.Gold+fresh);return fresh;
         }
 
         public bool Reset(string activation,ArenaDifficulty nextDifficulty)

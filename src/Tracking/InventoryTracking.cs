@@ -123,8 +123,8 @@ public static class InventoryTracking
             // Only currency drops within 4 units that this client owns are treated as merge
             // sources.
             if (drop == null || !Currency(drop.m_itemData) || Vector3.Distance(receiver.transform.position, drop.transform.position) > 4f) continue;
-            var z = drop.GetComponent<ZNetView>();
-            if (z == null || !z.IsValid() || !z.IsOwner()) continue;
+            var view = drop.GetComponent<ZNetView>();
+            if (view == null || !view.IsValid() || !view.IsOwner()) continue;
             drop.Load();
             _operation.AddLoose(drop.m_itemData, drop);
         }
@@ -145,8 +145,8 @@ public static class InventoryTracking
         foreach (var item in inventory.GetAllItems().Where(Currency))
         {
             var ranges = Read(item, false);
-            foreach (var currentRun in ranges.Where(r => r.Fresh && r.Run.Length > 0).GroupBy(r => r.Run))
-                if (!StatsRuntime.Instance.Submit(new Report { Kind = "gold", Run = currentRun.Key, Ranges = Provenance.Copy(currentRun) }))
+            foreach (var runRanges in ranges.Where(r => r.Fresh && r.Run.Length > 0).GroupBy(r => r.Run))
+                if (!StatsRuntime.Instance.Submit(new Report { Kind = "gold", Run = runRanges.Key, Ranges = Provenance.Copy(runRanges) }))
                     throw new System.InvalidOperationException("Acquisition remains unacknowledged in its carrier");
             foreach (var range in ranges) range.Fresh = false;
             Write(item, ranges);
@@ -201,7 +201,7 @@ public static class InventoryTracking
             foreach (var inventory in _inventories) foreach (var item in inventory.GetAllItems().Where(Currency)) final.Add(item);
             // Loose drops count as final only while their network view is still valid; picked-up
             // or destroyed drops give their ranges to the pool.
-            foreach (var loose in _loose) if (loose.Value != null && loose.Value != null && loose.Value.GetComponent<ZNetView>() != null && loose.Value.GetComponent<ZNetView>().IsValid()) final.Add(loose.Key);
+            foreach (var loose in _loose) if (loose.Value != null && loose.Value.GetComponent<ZNetView>() != null && loose.Value.GetComponent<ZNetView>().IsValid()) final.Add(loose.Key);
             foreach (var output in Outputs) if (output != null) final.Add(output.m_itemData);
             var assigned = new Dictionary<ItemDrop.ItemData, List<LotRange>>();
             var ancestry = new List<LotRange>();
